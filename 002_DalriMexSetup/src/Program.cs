@@ -1,0 +1,25 @@
+using System;
+using System.Windows.Forms;
+using System.Threading;
+
+namespace DalriMexSetup
+{
+    static class Program
+    {
+        /// <summary>
+        /// The main entry point for the application.
+        /// </summary>
+        [STAThread]
+        static void Main()
+        {
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            bool isAppRunning;
+            Mutex appCheck = new Mutex(true, System.Reflection.Assembly.GetExecutingAssembly().GetName().Name, out isAppRunning);
+            if (!isAppRunning)
+                return;
+            Application.Run(new frmSetup());
+            GC.KeepAlive(appCheck);
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace DalriMexSetup.Properties
+{
+    sealed partial class Settings
+    {
+
+        public Settings()
+        {
+        }
+    }
+}
