@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text;
+using System.Threading;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -32,6 +34,45 @@ namespace Tests
         }
     }
 
+    /// <summary>
+    /// A test that starts programs. They are started apart from the test's process, as a user would
+    /// start them: Mono names a process that it started itself "mono", and any other by the file it
+    /// runs. The test ends, by id, each one it started, and each stand-in process that the programs
+    /// under test started and that was not running before it.
+    /// </summary>
+    public abstract class ProcessTest : IDisposable
+    {
+        private static readonly string[] StandIns = { "DalriMex", "PosService", "AnyDesk" };
+        private readonly List<int> started = new List<int>();
+        private readonly int[] before = StandIns.SelectMany(Helpers.Ids).ToArray();
+
+        /// <summary>Starts the program under mono and returns its process id.</summary>
+        protected int Start(string exe, string args = "")
+        {
+            var psi = new ProcessStartInfo("sh", "-c 'mono \"$0\" " + args + " >/dev/null 2>&1 & echo $!' \"" + exe + "\"")
+            {
+                UseShellExecute = false, RedirectStandardOutput = true
+            };
+            using (var sh = Process.Start(psi))
+            {
+                var pid = int.Parse(sh.StandardOutput.ReadLine());
+                sh.WaitForExit();
+                started.Add(pid);
+                // A stand-in first runs as mono, then under its own name (stubs/Runtime.cs).
+                Child.WaitFor(() => File.ReadAllText("/proc/" + pid + "/comm").Trim() == Path.GetFileNameWithoutExtension(exe), 20);
+                return pid;
+            }
+        }
+
+        public void Dispose()
+        {
+            var ended = started.Concat(StandIns.SelectMany(Helpers.Ids).Except(before)).Distinct().ToList();
+            foreach (var pid in ended) Helpers.Kill(pid);
+            // The system reaps them; until then they would still be listed.
+            Child.WaitFor(() => !ended.Intersect(Process.GetProcesses().Select(p => p.Id)).Any(), 20);
+        }
+    }
+
     internal static class Helpers
     {
         internal static readonly string Root = FindRoot(AppDomain.CurrentDomain.BaseDirectory);
@@ -50,13 +91,16 @@ namespace Tests
             return dir;
         }
 
-        /// <summary>Ends, by id, the processes of that name that were started after the given time.</summary>
-        internal static void End(string name, DateTime since)
+        internal static int[] Ids(string name) => Process.GetProcessesByName(name).Select(p => p.Id).ToArray();
+
+        internal static void Kill(int pid)
         {
-            foreach (var p in Process.GetProcessesByName(name).Where(p => p.StartTime >= since.AddSeconds(-1)))
+            try
             {
-                p.Kill();
-                p.WaitForExit();
+                Process.GetProcessById(pid).Kill();
+            }
+            catch (ArgumentException)
+            {
             }
         }
 
@@ -68,13 +112,19 @@ namespace Tests
                 UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
             };
             if (env != null) foreach (var pair in env) psi.EnvironmentVariables[pair.Key] = pair.Value;
+            var output = new StringBuilder();
+            DataReceivedEventHandler keep = (s, e) => { lock (output) output.AppendLine(e.Data); };
             using (var p = Process.Start(psi))
             {
-                var output = p.StandardOutput.ReadToEndAsync();
-                var error = p.StandardError.ReadToEndAsync();
+                // Programs that it starts keep its output open, so its end is not awaited, only its exit.
+                p.OutputDataReceived += keep;
+                p.ErrorDataReceived += keep;
+                p.BeginOutputReadLine();
+                p.BeginErrorReadLine();
                 if (!p.WaitForExit(180000)) p.Kill();
-                p.WaitForExit();
-                return (p.ExitCode, output.Result + error.Result);
+                p.WaitForExit(1000);
+                Thread.Sleep(200);
+                lock (output) return (p.ExitCode, output.ToString());
             }
         }
     }

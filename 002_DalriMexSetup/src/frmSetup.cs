@@ -77,6 +77,7 @@ namespace DalriMexSetup
                 using (WebClient c = new WebClient())
                 {
                     btnStart.Enabled = false;
+                    btnStart.Visible = false;
                     lblError.AppendText(Environment.NewLine + "Шинэчлэлтийг татаж байна.");
                     Uri uriPath2 = new Uri("http://file.majorsoft.example/DalriMex.exe");
                     c.DownloadProgressChanged += new DownloadProgressChangedEventHandler(UpdateClient_DownloadProgressChanged);
@@ -87,10 +88,6 @@ namespace DalriMexSetup
             catch (Exception ex)
             {
                 MessageBox.Show(ex.Message, "Програм шинэчлэхэд алдаа гарлаа.");
-            }
-            finally
-            {
-                btnStart.Visible = false;
             }
         }
 
@@ -129,7 +126,7 @@ namespace DalriMexSetup
         {
             foreach (Process clsProcess in Process.GetProcesses())
             {
-                if (clsProcess.ProcessName.Contains(Path.GetFileNameWithoutExtension(name)))
+                if (clsProcess.ProcessName.Equals(Path.GetFileNameWithoutExtension(name), StringComparison.OrdinalIgnoreCase))
                 {
                     return true;
                 }
@@ -219,6 +216,7 @@ namespace DalriMexSetup
                     break;
                 }else if(fileName == "DalriMex.exe")
                 {
+                    Directory.CreateDirectory(appDirPath + "\\Backup");
                     File.Copy(appDirPath+"\\DalriMex.exe", appDirPath + "\\\\Backup\\DalriMex.exe", true);
                     string exePath = appDirPath + "\\DalriMex.exe";
                     string shortcutPath = Environment.GetFolderPath(Environment.SpecialFolder.Desktop) + "\\DalriMex.lnk";
@@ -414,6 +412,20 @@ namespace DalriMexSetup
 
         private static void CreateShortcut(string targetPath, string shortcutPath)
         {
+            try
+            {
+                string escapedTarget = (targetPath ?? "").Replace("'", "''");
+                string escapedPath = (shortcutPath ?? "").Replace("'", "''");
+                // WScript.Shell writes the .lnk; waiting keeps it ahead of PinToTaskbar
+                using (Process process = Process.Start("powershell.exe", $"-Command \"$s = (New-Object -ComObject WScript.Shell).CreateShortcut('{escapedPath}'); $s.TargetPath = '{escapedTarget}'; $s.Save()\""))
+                {
+                    process.WaitForExit();
+                }
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine(ex.Message);
+            }
         }
         private static void PinToTaskbar(string shortcutPath)
         {

@@ -2,7 +2,8 @@
 // (SQLEXPR_x86_ENU_2014.exe, SQLEXPR_x64_ENU.exe), the .NET 4.5 setup (dotNetx45.exe), the PosAPI
 // setup (PosAPI_Setup.exe) and the PosService it installs, the AnyDesk installer (AnyDesk.exe) and
 // powershell.exe. One program, copied under each of these names; it acts by the name it runs as and
-// records each start (name and command line) in stand-ins.log beside itself.
+// records each start (name and command line) in stand-ins.log beside itself. PosService runs under
+// its own name (../Runtime.cs).
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -21,6 +22,7 @@ namespace StandIn
             var exe = Assembly.GetExecutingAssembly().Location;
             var name = Path.GetFileNameWithoutExtension(exe);
             var folder = Path.GetDirectoryName(exe);
+            if (name == "PosService") Runtime.RunUnderOwnName(exe, args);
             File.AppendAllText(Path.Combine(folder, "stand-ins.log"),
                 DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + name + " " + string.Join(" ", args) + Environment.NewLine);
             switch (name)
@@ -37,7 +39,10 @@ namespace StandIn
                 case "PosAPI_Setup":
                     var service = Path.Combine(folder, "PosService.exe");
                     File.Copy(exe, service, true);
-                    Process.Start(service);
+                    // The setup ends once the service runs under its own name.
+                    using (var started = Process.Start(service))
+                        for (var i = 0; i < 100 && File.ReadAllText("/proc/" + started.Id + "/comm").Trim() != "PosService"; i++)
+                            Thread.Sleep(100);
                     break;
                 case "PosService":
                     Thread.Sleep(Timeout.Infinite);
