@@ -9,18 +9,17 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// The setups take their own folder from their process's program file (Application.StartupPath,
-    /// the application base), so a test of them runs its body in a process of its own: Tests.exe copied
-    /// into the folder that the setup is to see as its own and run under mono, as the setup would be.
+    /// The setups take their folder from their process's program file (Application.StartupPath, the
+    /// application base), so a body runs in Tests.exe copied into the folder the setup is to see as its own.
     /// </summary>
     internal static class Child
     {
-        internal static string Run(string folder, string body, IDictionary<string, string> env, params string[] args)
+        internal static string Run(string folder, string body, IDictionary<string, string> env, string[] args, string user = null)
         {
             var program = Path.Combine(folder, "Tests.exe");
             File.Copy(Helpers.Built("Tests.exe"), program, true);
             env = new Dictionary<string, string>(env) { ["MONO_PATH"] = AppDomain.CurrentDomain.BaseDirectory, ["MONO_IOMAP"] = "all" };
-            var (code, output) = Helpers.Run(program, body + string.Concat(args.Select(a => " \"" + a + "\"")), env);
+            var (code, output) = Helpers.Run(program, body + string.Concat(args.Select(a => " \"" + a + "\"")), env, user);
             Assert.True(code == 0, output);
             return output;
         }
@@ -31,16 +30,9 @@ namespace Tests
             var dot = args[0].LastIndexOf('.');
             var body = typeof(Child).Assembly.GetType("Tests." + args[0].Substring(0, dot))
                 .GetMethod(args[0].Substring(dot + 1), BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public);
-            try
-            {
-                body.Invoke(null, args.Skip(1).ToArray<object>());
-                return 0;
-            }
-            catch (TargetInvocationException ex)
-            {
-                Console.WriteLine(ex.InnerException);
-                return 1;
-            }
+            try { body.Invoke(null, args.Skip(1).ToArray<object>()); }
+            catch (TargetInvocationException ex) { Console.WriteLine(ex.InnerException); return 1; }
+            return 0;
         }
 
         /// <summary>The texts of the message boxes that Answer closed.</summary>
@@ -73,15 +65,8 @@ namespace Tests
             }
         }
 
-        internal static T Get<T>(object owner, string field)
-        {
-            for (var type = owner.GetType(); type != null; type = type.BaseType)
-            {
-                var info = type.GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
-                if (info != null) return (T)info.GetValue(owner);
-            }
-            throw new MissingFieldException(owner.GetType().Name, field);
-        }
+        internal static T Get<T>(object owner, string field) =>
+            (T)owner.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(owner);
 
         internal static void Click(object form, string button) => Get<Button>(form, button).PerformClick();
     }

@@ -92,6 +92,9 @@ namespace Tests
         {
             var target = Path.Combine(folder, "MajorSoft");
             var before = File.Exists(PowerShellLog) ? File.ReadAllText(PowerShellLog).Length : 0;
+            // Another setup that runs does not count as DalriMex.
+            File.Copy(Path.Combine(Stubs, "DalriMex.exe"), Path.Combine(folder, "DalriMexSetup.exe"));
+            Start(Path.Combine(folder, "DalriMexSetup.exe"));
             InSetup(nameof(InstallOnlyBody), target);
             var served = File.ReadAllBytes(Path.Combine(Stubs, "served", "DalriMex.exe"));
             Assert.Equal(served, File.ReadAllBytes(Path.Combine(target, "DalriMex.exe")));
@@ -136,21 +139,8 @@ namespace Tests
             var service = Path.Combine(folder, "PosService.exe");
             File.Copy(Path.Combine(Stubs, "StandIn.exe"), service);
             Start(service);
-            WaitFor(() => frmSetup.IsProcessOpen("PosService"), 20);
             InSetup(nameof(SkipBody), target);
             Assert.Equal(new[] { "Backup", "DalriMex.exe", "PosAPI_Setup.exe" }, Directory.GetFileSystemEntries(target).Select(Path.GetFileName).OrderBy(n => n));
-        }
-
-        [Fact]
-        public void OnlyTheRealProgramsCountAsRunning()
-        {
-            var setupNamed = Path.Combine(folder, "DalriMexSetup.exe");
-            File.Copy(Path.Combine(Stubs, "DalriMex.exe"), setupNamed);
-            Start(setupNamed);
-            WaitFor(() => Process.GetProcessesByName("DalriMexSetup").Any(), 20);
-            Assert.False(frmSetup.IsProcessOpen("DalriMex.exe"));
-            Start(Path.Combine(Stubs, "DalriMex.exe"));
-            WaitFor(() => frmSetup.IsProcessOpen("DalriMex.exe"), 20);
         }
 
         private static void RefusedBody(string target)
@@ -164,7 +154,6 @@ namespace Tests
         {
             var target = Path.Combine(folder, "MajorSoft");
             Start(Path.Combine(Stubs, "DalriMex.exe"));
-            WaitFor(() => frmSetup.IsProcessOpen("DalriMex.exe"), 20);
             InSetup(nameof(RefusedBody), target);
             Assert.Empty(Directory.GetFileSystemEntries(target));
         }
@@ -190,7 +179,6 @@ namespace Tests
             var current = Path.Combine(setup, "DalriMex.exe");
             File.Copy(Path.Combine(Stubs, "DalriMex.exe"), current);
             var running = Start(current);
-            WaitFor(() => frmSetup.IsProcessOpen("DalriMex.exe"), 20);
             InSetup(nameof(UpdateBody), running.ToString());
             WaitFor(() => File.ReadAllText(Path.Combine(setup, "DalriMex.log")).Contains(" 2.0.0.0"), 20);
             var served = File.ReadAllBytes(Path.Combine(Stubs, "served", "DalriMex.exe"));

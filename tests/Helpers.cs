@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>A stand-in server (stubs/bin), started on a free port for the tests of one class.</summary>
+    /// <summary>A stand-in server of stubs/bin on a free port, for one class's tests.</summary>
     public abstract class Server : IDisposable
     {
         private readonly Process process;
@@ -35,10 +35,8 @@ namespace Tests
     }
 
     /// <summary>
-    /// A test that starts programs. They are started apart from the test's process, as a user would
-    /// start them: Mono names a process that it started itself "mono", and any other by the file it
-    /// runs. The test ends, by id, each one it started, and each stand-in process that the programs
-    /// under test started and that was not running before it.
+    /// Starts programs apart from the test's process (Mono names a process it started "mono"); ends, by
+    /// id, each one and each new stand-in process that the programs under test started.
     /// </summary>
     public abstract class ProcessTest : IDisposable
     {
@@ -47,9 +45,9 @@ namespace Tests
         private readonly int[] before = StandIns.SelectMany(Helpers.Ids).ToArray();
 
         /// <summary>Starts the program under mono and returns its process id.</summary>
-        protected int Start(string exe, string args = "")
+        protected int Start(string exe)
         {
-            var psi = new ProcessStartInfo("sh", "-c 'mono \"$0\" " + args + " >/dev/null 2>&1 & echo $!' \"" + exe + "\"")
+            var psi = new ProcessStartInfo("sh", "-c 'mono \"$0\" >/dev/null 2>&1 & echo $!' \"" + exe + "\"")
             {
                 UseShellExecute = false, RedirectStandardOutput = true
             };
@@ -95,28 +93,24 @@ namespace Tests
 
         internal static void Kill(int pid)
         {
-            try
-            {
-                Process.GetProcessById(pid).Kill();
-            }
-            catch (ArgumentException)
-            {
-            }
+            try { Process.GetProcessById(pid).Kill(); } catch (ArgumentException) { }
         }
 
         /// <summary>Runs a built program under mono as the user does and returns its exit code and output.</summary>
-        internal static (int Code, string Output) Run(string exe, string args, IDictionary<string, string> env = null)
+        internal static (int Code, string Output) Run(string exe, string args, IDictionary<string, string> env = null, string user = null)
         {
-            var psi = new ProcessStartInfo("mono", "\"" + exe + "\" " + args)
+            var command = "\"" + exe + "\" " + args;
+            var psi = new ProcessStartInfo(user == null ? "mono" : "runuser", user == null ? command : "-p -u " + user + " -- mono " + command)
             {
-                UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
+                UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true,
+                WorkingDirectory = Path.GetDirectoryName(exe)
             };
             if (env != null) foreach (var pair in env) psi.EnvironmentVariables[pair.Key] = pair.Value;
             var output = new StringBuilder();
             DataReceivedEventHandler keep = (s, e) => { lock (output) output.AppendLine(e.Data); };
             using (var p = Process.Start(psi))
             {
-                // Programs that it starts keep its output open, so its end is not awaited, only its exit.
+                // Programs it starts keep its output open: its exit is awaited, not the output's end.
                 p.OutputDataReceived += keep;
                 p.ErrorDataReceived += keep;
                 p.BeginOutputReadLine();
