@@ -23,8 +23,15 @@ namespace StandIn
             var name = Path.GetFileNameWithoutExtension(exe);
             var folder = Path.GetDirectoryName(exe);
             if (name == "PosService") Runtime.RunUnderOwnName(exe, args);
-            File.AppendAllText(Path.Combine(folder, "stand-ins.log"),
-                DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + name + " " + string.Join(" ", args) + Environment.NewLine);
+            var log = Path.Combine(folder, "stand-ins.log");
+            // Programs started at once (PinToTaskbar starts two) take turns: one at a time makes the lock file.
+            for (var i = 0; i < 100; i++)
+            {
+                try { using (new FileStream(log + ".lock", FileMode.CreateNew)) break; }
+                catch (IOException) { Thread.Sleep(50); }
+            }
+            File.AppendAllText(log, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + name + " " + string.Join(" ", args) + Environment.NewLine);
+            File.Delete(log + ".lock");
             switch (name)
             {
                 case "SQLEXPR_x86_ENU_2014":
