@@ -19,7 +19,8 @@ namespace DalriMex
             var version = exe.GetName().Version.ToString();
             File.AppendAllText(Path.Combine(Path.GetDirectoryName(exe.Location), "DalriMex.log"),
                 DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " START " + exe.Location + " " + version + Environment.NewLine);
-            Application.Run(new Form { Text = "DalriMex " + version, Width = 320, Height = 120 });
+            var title = "DalriMex " + version;
+            Application.Run(new Form { Text = title, Width = 320, Height = 120, Controls = { new Label { Text = title, Dock = DockStyle.Fill } } });
         }
     }
 }
