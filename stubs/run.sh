@@ -16,7 +16,7 @@ DalriMexSetup)
   # Started from [folder] (default: its build folder); a folder that holds DalriMex.exe means update.
   folder=${1:-$root/002_DalriMexSetup/bin/$bin}
   mkdir -p "$folder"
-  cp -n "$root/002_DalriMexSetup/bin/$bin/"*.{exe,dll} "$folder/" 2>/dev/null || true
+  cp -n "$root/002_DalriMexSetup/bin/$bin/DalriMexSetup.exe" "$folder/" 2>/dev/null || true
   mono "$root/stubs/bin/FileServer.exe" "$root/stubs/bin/served" 8089 > /tmp/suite-fileserver.log &
   server=$!
   sleep 1
