@@ -108,18 +108,17 @@ namespace Tests
             if (env != null) foreach (var pair in env) psi.EnvironmentVariables[pair.Key] = pair.Value;
             var output = new StringBuilder();
             DataReceivedEventHandler keep = (s, e) => { lock (output) output.AppendLine(e.Data); };
-            using (var p = Process.Start(psi))
-            {
-                // Programs it starts keep its output open: its exit is awaited, not the output's end.
-                p.OutputDataReceived += keep;
-                p.ErrorDataReceived += keep;
-                p.BeginOutputReadLine();
-                p.BeginErrorReadLine();
-                if (!p.WaitForExit(180000)) p.Kill();
-                p.WaitForExit(1000);
-                Thread.Sleep(200);
-                lock (output) return (p.ExitCode, output.ToString());
-            }
+            // Programs it starts keep its output open: its exit is awaited, not the output's end. Nor is it
+            // disposed: Mono's readers, still waiting, would then read from whatever reuses the pipes' numbers.
+            var p = Process.Start(psi);
+            p.OutputDataReceived += keep;
+            p.ErrorDataReceived += keep;
+            p.BeginOutputReadLine();
+            p.BeginErrorReadLine();
+            if (!p.WaitForExit(180000)) p.Kill();
+            p.WaitForExit(1000);
+            Thread.Sleep(200);
+            lock (output) return (p.ExitCode, output.ToString());
         }
     }
 }

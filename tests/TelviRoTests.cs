@@ -31,7 +31,7 @@ namespace Tests
             return File.ReadAllLines(Path.Combine(folder, ".local", "share", "DalriMex", "Updater", "Updater.log"));
         }
 
-        private string Log => File.ReadAllText(Path.Combine(app, "DalriMex.log"));
+        private string Log => string.Concat(Directory.GetFiles(app, "DalriMex.log").Select(File.ReadAllText));
 
         [Fact]
         public void ReplacesDalriMexAfterItExitsAndStartsTheNewOne()
