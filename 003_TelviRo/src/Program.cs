@@ -82,23 +82,26 @@ namespace TelviRo
 
                 Directory.CreateDirectory(backupFolder);
 
-                backupFile = Path.Combine(backupFolder, "DalriMex.exe");
+                string backupCopy = Path.Combine(backupFolder, "DalriMex.exe");
 
-                File.Copy(updateArgs.TargetFile, backupFile, true);
+                File.Copy(updateArgs.TargetFile, backupCopy, true);
 
-                if (!File.Exists(backupFile))
+                if (!File.Exists(backupCopy))
                 {
                     throw new Exception("Backup файл үүссэнгүй.");
                 }
 
                 FileInfo originalInfo = new FileInfo(updateArgs.TargetFile);
-                FileInfo backupInfo = new FileInfo(backupFile);
+                FileInfo backupInfo = new FileInfo(backupCopy);
 
                 // A matching length is the only completeness check here; content is not compared.
                 if (originalInfo.Length != backupInfo.Length)
                 {
                     throw new Exception("Backup файл бүрэн хуулагдсангүй.");
                 }
+
+                // Only a complete backup may be restored over the target.
+                backupFile = backupCopy;
 
                 // 4. LastUpdate дотор шууд хавтас солохгүй.
                 // Эхлээд DalriMex.exe.new файл үүсгээд байрнаас нь шалгана.
@@ -184,8 +187,8 @@ namespace TelviRo
                             try
                             {
                                 // Swallowed because the Copy below overwrites anyway; if the file
-                                // is still locked, that Copy throws and the whole rollback
-                                // silently stops.
+                                // is still locked, that Copy throws and the rollback stops with
+                                // its error logged.
                                 File.Delete(currentTargetFile);
                             }
                             catch
@@ -201,12 +204,12 @@ namespace TelviRo
                         }
                     }
                 }
-                catch
+                catch (Exception rollbackEx)
                 {
+                    WriteLog("ROLLBACK FAILED: " + rollbackEx.ToString());
                 }
 
-                // Logged whether or not the restore worked; the rollback's own exceptions are
-                // swallowed and never recorded.
+                // Logged whether or not the restore worked; a failed restore is logged just above.
                 WriteLog("ROLLBACK attempted. Original error: " + ex.Message);
             }
         }
