@@ -14,6 +14,7 @@ namespace DalriMexSetup
         private string appDirPath = Application.StartupPath;
         private List<string> downloadUrls = new List<string>();
         private bool isUpdate = false;
+        private bool isDownloading = false;
         private string OSName = "";
 
         public frmSetup()
@@ -44,7 +45,7 @@ namespace DalriMexSetup
                         txtDirectoryPath.Text = d.Name + "MajorSoft";
                         break;
                     }
-                    txtDirectoryPath.Text = d.Name + "MajorSoft";
+                    if (d.IsReady == true && d.DriveType == DriveType.Fixed) txtDirectoryPath.Text = d.Name + "MajorSoft";
                 }
                 if (!Directory.Exists(txtDirectoryPath.Text)) Directory.CreateDirectory(txtDirectoryPath.Text);
                 if (isUpdate)
@@ -96,6 +97,7 @@ namespace DalriMexSetup
             bool isStart = false;
             try
             {
+                if (e.Error != null) throw e.Error;
                 lblError.AppendText(Environment.NewLine + "Шинэлэлт дууслаа, Амжилттай татагдлаа.");
                 lblPercent.Text = "Шинэчлэлт амжилттай хийгдлээ. Хүлээнэ үү.";                
                 File.Copy(Application.StartupPath + "\\LastUpdated\\DalriMex.exe", Application.StartupPath + "\\DalriMex.exe", true);
@@ -183,8 +185,8 @@ namespace DalriMexSetup
             }
             finally
             {
-                btnStart.Enabled = true;
-                btnBrowse.Enabled = true;
+                btnStart.Enabled = !isDownloading;
+                btnBrowse.Enabled = !isDownloading;
             }
         }
 
@@ -240,6 +242,7 @@ namespace DalriMexSetup
                     process.WaitForExit();
                     int exitCode = process.ExitCode;
                     lblError.AppendText(string.Format("Setup completed with exit code: {0}", exitCode));
+                    downloadUrls.RemoveAll(url => Path.GetFileName(url) == fileName);
                     checkAndDownload(downloadUrls);
                 }
             }
@@ -278,7 +281,8 @@ namespace DalriMexSetup
                     lblError.AppendText(Environment.NewLine + appDirPath + "\\" + fileName);
                     client.DownloadProgressChanged += WebClient_DownloadProgressChanged;
                     client.DownloadFileCompleted += WebClient_DownloadFileCompleted;
-                    client.DownloadFileAsync(uriPath2, appDirPath + "\\" + fileName);
+                    client.DownloadFileAsync(uriPath2, appDirPath + "\\" + fileName, appDirPath + "\\" + fileName);
+                    isDownloading = true;
                 }
                 catch (Exception ex)
                 {
@@ -289,8 +293,17 @@ namespace DalriMexSetup
         }
         private void WebClient_DownloadFileCompleted(object sender, System.ComponentModel.AsyncCompletedEventArgs e)
         {
-            checkAndDownload(downloadUrls);
+            isDownloading = false;
+            if (e.Error != null)
+            {
+                // A failed download leaves an empty or partial file that must not pass for the download.
+                File.Delete((string)e.UserState);
+                lblError.AppendText(Environment.NewLine + string.Format("Error occurred: {0}", e.Error.Message));
+            }
+            else checkAndDownload(downloadUrls);
             //start next download
+            btnStart.Enabled = !isDownloading;
+            btnBrowse.Enabled = !isDownloading;
         }
         private void WebClient_DownloadProgressChanged(object sender, DownloadProgressChangedEventArgs e)
         {
@@ -461,6 +474,10 @@ namespace DalriMexSetup
                 {
                     MessageBox.Show("Регистер уншихад алдаа гарлаа: " + KeyName.ToUpper() + ex.Message);
                     return null;
+                }
+                finally
+                {
+                    sk1.Close();
                 }
             }
             public static void Set(string KeyName, string pValue)
