@@ -14,9 +14,9 @@ namespace DalriMexSetup
         {
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            bool isAppRunning;
-            Mutex appCheck = new Mutex(true, System.Reflection.Assembly.GetExecutingAssembly().GetName().Name, out isAppRunning);
-            if (!isAppRunning)
+            bool createdNew;
+            Mutex appCheck = new Mutex(true, System.Reflection.Assembly.GetExecutingAssembly().GetName().Name, out createdNew);
+            if (!createdNew)
                 return;
             Application.Run(new frmSetup());
             GC.KeepAlive(appCheck);
