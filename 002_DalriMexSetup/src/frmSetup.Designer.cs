@@ -153,7 +153,7 @@ namespace DalriMexSetup
             this.Name = "frmSetup";
             this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
             this.Text = "DalriMex суурилуулалт , шинэчлэлт";
-            this.Load += new System.EventHandler(this.frmUpdate_Load);
+            this.Load += new System.EventHandler(this.frmSetup_Load);
             ((System.ComponentModel.ISupportInitialize)(this.pictureBox1)).EndInit();
             this.ResumeLayout(false);
             this.PerformLayout();

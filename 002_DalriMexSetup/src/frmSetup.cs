@@ -28,7 +28,7 @@ namespace DalriMexSetup
             if (!Directory.Exists(appDirPath + "\\LastUpdated")) Directory.CreateDirectory(appDirPath + "\\LastUpdated");
         }
 
-        private void frmUpdate_Load(object sender, EventArgs e)
+        private void frmSetup_Load(object sender, EventArgs e)
         {
             try
             {
