@@ -80,10 +80,10 @@ namespace DalriMexSetup
                     btnStart.Enabled = false;
                     btnStart.Visible = false;
                     lblError.AppendText(Environment.NewLine + "Шинэчлэлтийг татаж байна.");
-                    Uri uriPath2 = new Uri("http://file.majorsoft.example/DalriMex.exe");
+                    Uri uri = new Uri("http://file.majorsoft.example/DalriMex.exe");
                     c.DownloadProgressChanged += new DownloadProgressChangedEventHandler(UpdateClient_DownloadProgressChanged);
                     c.DownloadFileCompleted += new System.ComponentModel.AsyncCompletedEventHandler(UpdateClient_DownloadFileCompleted);
-                    c.DownloadFileAsync(uriPath2, Application.StartupPath + "\\LastUpdated\\DalriMex.exe");
+                    c.DownloadFileAsync(uri, Application.StartupPath + "\\LastUpdated\\DalriMex.exe");
                 }
             }
             catch (Exception ex)
@@ -275,13 +275,13 @@ namespace DalriMexSetup
             {
                 try
                 {
-                    Uri uriPath2 = new Uri(url);
+                    Uri uri = new Uri(url);
                     var fileName = Path.GetFileName(url);
                     lblError.AppendText(Environment.NewLine + "Файлыг хуулж байна:" + fileName);
                     lblError.AppendText(Environment.NewLine + appDirPath + "\\" + fileName);
                     client.DownloadProgressChanged += WebClient_DownloadProgressChanged;
                     client.DownloadFileCompleted += WebClient_DownloadFileCompleted;
-                    client.DownloadFileAsync(uriPath2, appDirPath + "\\" + fileName, appDirPath + "\\" + fileName);
+                    client.DownloadFileAsync(uri, appDirPath + "\\" + fileName, appDirPath + "\\" + fileName);
                     isDownloading = true;
                 }
                 catch (Exception ex)
