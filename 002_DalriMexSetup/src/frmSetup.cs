@@ -320,7 +320,7 @@ namespace DalriMexSetup
         {
             try
             {
-                System.Net.IPHostEntry i = System.Net.Dns.GetHostEntry(pHostName);
+                System.Net.Dns.GetHostEntry(pHostName);
                 return true;
             }
             catch
